@@ -1,0 +1,9 @@
+namespace ObsaDex.Domain;
+
+public class Vendor
+{
+    public int Id { get; set; }
+    public string Name { get; set; } = "";
+    public string? Slug { get; set; }
+    public string? Logo { get; set; }
+}

@@ -1,0 +1,5 @@
+using MediatR;
+
+namespace ObsaDex.Infrastructure.Events;
+
+public record CartUpdatedEvent(int UserId) : INotification;
