@@ -38,7 +38,6 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
         IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(config["Jwt:Key"] ?? "")),
         ValidAlgorithms = new[] { SecurityAlgorithms.HmacSha256 }
     });
-builder.Services.AddAuthorization();
 
 builder.Services.AddRateLimiter(o =>
 {

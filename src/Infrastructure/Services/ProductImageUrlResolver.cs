@@ -12,8 +12,6 @@ public static class ProductImageUrlResolver
     public static async Task<Dictionary<int, string>> GetPrimaryImageUrlsAsync(
         AppReadDbContext read, IReadOnlyCollection<int> productIds, CancellationToken cancellationToken)
     {
-        if (productIds.Count == 0) return new Dictionary<int, string>();
-
         var images = await read.ProductImages
             .Where(i => productIds.Contains(i.ProductId))
             .OrderByDescending(i => i.IsPrimary)
