@@ -115,8 +115,6 @@ public class AdminCategoriesController : ControllerBase
         var entity = await _db.Categories.FirstOrDefaultAsync(c => c.Id == id, cancellationToken);
         if (entity is null) return NotFound();
 
-        // Only direct self-parenting is rejected; a parent that is already a descendant of this
-        // category is not checked.
         if (body.ParentId == id)
             return BadRequest(new { message = "Danh mục không thể là cha của chính nó." });
 
@@ -126,6 +124,12 @@ public class AdminCategoriesController : ControllerBase
             if (!parentOk)
                 return BadRequest(new { message = "ParentId không tồn tại." });
         }
+
+        // A parent that is already a descendant of this category would close a cycle.
+        for (var p = body.ParentId; p.HasValue;
+             p = await _db.Categories.Where(c => c.Id == p).Select(c => c.ParentId).FirstOrDefaultAsync(cancellationToken))
+            if (p == id)
+                return BadRequest(new { message = "Danh mục cha không thể là danh mục con của nó." });
 
         // Name is assigned to the tracked entity before the length check, but an early return
         // skips SaveChanges, so nothing persists.

@@ -109,7 +109,7 @@ public class CartController : ControllerBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error in GetMyCart");
-            return StatusCode(500, new { message = $"Lỗi khi lấy giỏ hàng: {ex.Message}" });
+            return StatusCode(500, new { message = "Lỗi khi lấy giỏ hàng." });
         }
     }
 

@@ -30,10 +30,9 @@ public class CategoriesController : ControllerBase
             var categories = await _mediator.Send(new GetCategoriesQuery(parentId));
             return Ok(categories);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            // The exception message and stack trace are returned in the 500 body.
-            return StatusCode(500, new { error = "Lỗi khi tải danh mục.", message = ex.Message, stackTrace = ex.StackTrace });
+            return StatusCode(500, new { error = "Lỗi khi tải danh mục." });
         }
     }
 }

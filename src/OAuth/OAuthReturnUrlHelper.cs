@@ -30,9 +30,9 @@ public static class OAuthReturnUrlHelper
             t = pq.TrimStart('/');
         }
 
-        // Rejects protocol-relative "//", parent-directory "..", embedded schemes, UNC-style
-        // "\\\\" and drive letters such as "C:".
-        if (t.StartsWith("//", StringComparison.Ordinal))
+        // Rejects protocol-relative "//" (also once backslashes become slashes), parent-directory
+        // "..", embedded schemes, UNC-style "\\\\" and drive letters such as "C:".
+        if (t.Replace('\\', '/').StartsWith("//", StringComparison.Ordinal))
             return fallback;
         if (t.Contains("..", StringComparison.Ordinal))
             return fallback;

@@ -57,9 +57,9 @@ public sealed class SmtpOrderEmailSender : IOrderEmailSender
             };
             if (!string.IsNullOrWhiteSpace(to))
                 msg.To.Add(to);
-            // The notification address is copied by Bcc only when it is not already a To
-            // recipient, so the same mailbox never gets the message twice.
-            if (!string.IsNullOrWhiteSpace(notify)
+            // The notification address is copied by Bcc only when there is a customer To that is
+            // not already that address, so the same mailbox never gets the message twice.
+            if (!string.IsNullOrWhiteSpace(notify) && msg.To.Count > 0
                 && !msg.To.Any(a => string.Equals(a.Address, notify, StringComparison.OrdinalIgnoreCase)))
             {
                 msg.Bcc.Add(notify);

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
 using ObsaDex.Application.Contracts.Catalog;
 using ObsaDex.Domain;
 
@@ -21,6 +22,12 @@ public class CatalogTests
         Assert.Equal(new[] { "Laptops", "Phones" }, top!.Select(c => c.Name));
         var children = await client.GetFromJsonAsync<List<CategoryDto>>("/api/Categories?parentId=1");
         Assert.Equal("Android", Assert.Single(children!).Name);
+
+        // A failing query answers 500 with the message alone, no exception details.
+        app.Query(db => db.Database.ExecuteSqlRaw("ALTER TABLE Categories RENAME TO Gone"));
+        var failed = await client.GetAsync("/api/Categories");
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.Equal("Lỗi khi tải danh mục.", Assert.Single((await failed.Content.ReadFromJsonAsync<Dictionary<string, string>>())!).Value);
     }
 
     [Fact]

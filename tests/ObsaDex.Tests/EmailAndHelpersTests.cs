@@ -124,6 +124,7 @@ public sealed class EmailAndHelpersTests : IDisposable
     [InlineData("https://example.com/", "Index.html")]
     [InlineData("javascript:alert(1)", "Index.html")]
     [InlineData("//evil.example.com/a", "Index.html")]
+    [InlineData("\\/evil.example.com:8080/a", "Index.html")]
     [InlineData("shop/../admin", "Index.html")]
     [InlineData("shop?next=http://evil.example.com", "Index.html")]
     [InlineData("shop\\\\server", "Index.html")]

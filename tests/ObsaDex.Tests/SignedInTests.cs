@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using Microsoft.EntityFrameworkCore;
 using ObsaDex.Application.Contracts.Admin;
 using ObsaDex.Application.Contracts.Cart;
 using ObsaDex.Application.Contracts.Users;
@@ -36,6 +37,11 @@ public class SignedInTests
         var removed = await (await client.DeleteAsync($"/api/Cart/{item.Id}")).Content.ReadFromJsonAsync<CartDto>();
         Assert.Empty(removed!.Items);
         Assert.Equal(added.CartId, (await client.GetFromJsonAsync<CartDto>("/api/Cart"))!.CartId);
+
+        app.Query(db => db.Database.ExecuteSqlRaw("ALTER TABLE CartItems RENAME TO Gone"));
+        var failed = await client.GetAsync("/api/Cart");
+        Assert.Equal(HttpStatusCode.InternalServerError, failed.StatusCode);
+        Assert.Equal("Lỗi khi lấy giỏ hàng.", (await failed.Content.ReadFromJsonAsync<Dictionary<string, string>>())!["message"]);
     }
 
     [Fact]
